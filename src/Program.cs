@@ -23,7 +23,7 @@ namespace EmoCheckUpdater
         const string UPDATE_INFO_FILENAME = "updateinfo.json";
         const string EMOCHECK_FILENAME = "emocheck.exe";
         const string LOG_FILENAME = "emocheckupdater.log";
-        const string EMOCHECK_API_URL = "https://api.github.com/repos/JPCERTCC/EmoCheck/releases/latest";
+        static readonly string EMOCHECK_API_URL = Environment.GetEnvironmentVariable("EMOCHECK_API_URL") ?? "https://api.github.com/repos/JPCERTCC/EmoCheck/releases/latest";
         const string USERAGENT_NAME = "Mozilla/5.0 (Windows NT 10.0)";
         const ProcessPriorityClass EMOCHECK_PROCESS_PRIORITY = ProcessPriorityClass.Idle;
 
