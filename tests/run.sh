@@ -16,6 +16,7 @@ ok() { if "$@"; then pass=$((pass + 1)); else fail=$((fail + 1)); echo "FAIL: $n
 logged() { grep -qF -- "$1" "$W/emocheckupdater.log"; }
 folder() { W=$(mktemp -d -p "$T"); install -m 755 /dev/null "$W/emocheck.exe"; }
 local_emocheck() { printf '#!/bin/sh\nsleep %s\necho local "$@" >> emocheck_report.txt\n' "$1" > "$W/emocheck.exe"; echo '{"CurrentTagName":"v2.4.0"}' > "$W/updateinfo.json"; }
+release() { mkdir "$T/releases/$1"; for a in "${@:3}"; do cp -p stubs/releases/v2.4.0/emocheck_v2.4.0_$a.exe "$T/releases/$1/emocheck_$1_$a.exe"; done; touch -d "$2" "$T/releases/$1"; }
 run() { (cd "$W" && PROCESSOR_ARCHITECTURE=$ARCH EMOCHECK_API_URL=${API:-$URL/repos/JPCERTCC/EmoCheck/releases/latest} "$APP" "$@"); rc=$?; }
 
 name="new release"; folder; ARCH=AMD64 run /quiet /json
@@ -48,9 +49,7 @@ name="unsupported processor"; folder; ARCH=ARM64 run
 ok [ $rc = 255 ]
 ok logged "Unsupported processor architecture."
 
-name="newer release"; W=$NEW; mkdir "$T/releases/v2.5.0"
-cp -p stubs/releases/v2.4.0/emocheck_v2.4.0_x64.exe "$T/releases/v2.5.0/emocheck_v2.5.0_x64.exe"; touch -d 2021-01-01 "$T/releases/v2.5.0"
-ARCH=AMD64 run
+name="newer release"; W=$NEW; release v2.5.0 2021-01-01 x64; ARCH=AMD64 run
 ok [ $rc = 0 ]
 ok logged "Downloaded the latest version of EmoCheck. ($URL/download/v2.5.0/emocheck_v2.5.0_x64.exe)"
 ok [ "$(cat "$W/updateinfo.json")" = '{"CurrentTagName":"v2.5.0"}' ]
@@ -58,11 +57,10 @@ ok [ "$(cat "$W/updateinfo.json")" = '{"CurrentTagName":"v2.5.0"}' ]
 name="failures: updateinfo.json holding null"; folder; echo null > "$W/updateinfo.json"; ARCH=AMD64 run
 ok [ $rc = 255 ]
 ok logged "'updateinfo.json' is invalid data structure."
-name="failures: no assets"; folder; mkdir "$T/releases/v3.0.0"; touch -d 2022-01-01 "$T/releases/v3.0.0"; ARCH=AMD64 run
+name="failures: no assets"; folder; release v3.0.0 2022-01-01; ARCH=AMD64 run
 ok [ $rc = 255 ]
 ok logged "Failed to get the tag information of EmoCheck."
-name="failures: no asset for this processor"; folder; mkdir "$T/releases/v4.0.0"
-cp -p stubs/releases/v2.4.0/emocheck_v2.4.0_x86.exe "$T/releases/v4.0.0/"; touch -d 2023-01-01 "$T/releases/v4.0.0"; ARCH=AMD64 run
+name="failures: no asset for this processor"; folder; release v4.0.0 2023-01-01 x86; ARCH=AMD64 run
 ok [ $rc = 255 ]
 ok logged "Failed to get EmoCheck download URL."
 name="failures: 404"; folder; API=$URL/repos/JPCERTCC/EmoCheck/releases/none ARCH=AMD64 run
