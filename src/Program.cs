@@ -129,9 +129,9 @@ namespace EmoCheckUpdater
                 {
                     UseShellExecute = false,
                     FileName = Path.Combine(Environment.CurrentDirectory, EMOCHECK_FILENAME),
-                    Arguments = String.Join(" ", args),
                     CreateNoWindow = args.Select((s) => { return s.ToUpper(); }).Contains("/QUIET"),
                 };
+                Array.ForEach(args, info.ArgumentList.Add);
 
                 using (Process? p = Process.Start(info))
                 {

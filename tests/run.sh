@@ -19,18 +19,18 @@ local_emocheck() { printf '#!/bin/sh\nsleep %s\necho local "$@" >> emocheck_repo
 release() { mkdir "$T/releases/$1"; for a in "${@:3}"; do cp -p stubs/releases/v2.4.0/emocheck_v2.4.0_$a.exe "$T/releases/$1/emocheck_$1_$a.exe"; done; touch -d "$2" "$T/releases/$1"; }
 run() { (cd "$W" && PROCESSOR_ARCHITECTURE=$ARCH EMOCHECK_API_URL=${API:-$URL/repos/JPCERTCC/EmoCheck/releases/latest} "$APP" "$@"); rc=$?; }
 
-name="new release"; folder; ARCH=AMD64 run /quiet /json
+name="new release"; folder; ARCH=AMD64 run /quiet /json /output "my dir"
 ok [ $rc = 0 ]
 ok logged "Downloaded the latest version of EmoCheck. ($URL/download/v2.4.0/emocheck_v2.4.0_x64.exe)"
 ok cmp -s "$W/emocheck.exe" stubs/releases/v2.4.0/emocheck_v2.4.0_x64.exe
 ok [ "$(cat "$W/updateinfo.json")" = '{"CurrentTagName":"v2.4.0"}' ]
-ok [ "$(cat "$W/emocheck_report.txt")" = "x64 /quiet /json nice=19" ]
+ok [ "$(cat "$W/emocheck_report.txt")" = "x64 [/quiet][/json][/output][my dir] nice=19" ]
 ok logged "EmoCheckUpdater has completed."
 NEW=$W
 
 name="x86 takes the x86 build"; folder; ARCH=x86 run
 ok [ $rc = 0 ]
-ok [ "$(cat "$W/emocheck_report.txt")" = "x86  nice=19" ]
+ok [ "$(cat "$W/emocheck_report.txt")" = "x86 [] nice=19" ]
 
 name="unchanged tag"; folder; local_emocheck 1; ARCH=AMD64 run /a
 ok [ $rc = 0 ]
