@@ -120,8 +120,7 @@ namespace EmoCheckUpdater
                         Log($"Downloaded the latest version of EmoCheck. ({EMOCHECK_URL})");
 
                         UPDATE_INFO.CurrentTagName = LATEST.tag_name;
-                        String? UPDATE_INFO_JSON = JsonSerializer.Serialize(UPDATE_INFO);
-                        File.WriteAllText(UPDATE_INFO_FILENAME, UPDATE_INFO_JSON);
+                        File.WriteAllText(UPDATE_INFO_FILENAME, JsonSerializer.Serialize(UPDATE_INFO));
                     }
                 }
 
